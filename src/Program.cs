@@ -141,6 +141,7 @@ namespace IAC_Merge
 					if(string.IsNullOrWhiteSpace(line)) { loc_empty++; }
 				}
 			}
+			inputFile.Dispose();
 		}
 
 		private static void WriteToSection(string line, Section sect)
