@@ -27,6 +27,12 @@ namespace IAC_Merge
 
 		static void Main(string[] args)
 		{
+			if(args.Length == 0)
+			{
+				Console.WriteLine("Usage: IAC_Merge <source file>");
+				Environment.Exit(1);
+			}
+
 			// Check whether source file exists
 			if(!SafeFileExists(args[0]))
 			{
