@@ -69,6 +69,9 @@ namespace IAC_Merge
 			textSection.Dispose();
 			outputFile.Flush();
 			outputFile.Dispose();
+			File.Delete(tempEqu.Name);
+			File.Delete(tempData.Name);
+			File.Delete(tempText.Name);
 
 			Console.WriteLine("Successfully merged files.");
 			Console.WriteLine($"Included {includedFiles.Count} files and output {loc} lines in total:\n\t{loc_comment} comments\n\t{loc_empty} empty lines");
