@@ -128,13 +128,13 @@ namespace IAC_Merge
 				{
 					// Take all the characters after command statement and trim to remove the leading whitespaces
 					int index = line.IndexOf("#section:");
-					string includeSection = line.Substring(index + "#section:".Length).Trim();
-					curSection = SectionFromString(includeSection);
+					string sectionName = line.Substring(index + "#section:".Length).Trim();
+					curSection = SectionFromString(sectionName);
 
 					if(curSection == Section.Invalid)
 					{
 						string cleanedUpPath = Path.Combine(Path.GetDirectoryName(path), Path.GetFileName(path));
-						Console.WriteLine($"Invalid section name '{includeSection}':\n\tIn '{cleanedUpPath}' at line {lineNumber}.");
+						Console.WriteLine($"Invalid section name '{sectionName}':\n\tIn '{cleanedUpPath}' at line {lineNumber}.");
 						Environment.Exit(1);
 					}
 				}
